@@ -11,6 +11,7 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using Newtonsoft.Json;
+using NReco.Logging.File;
 
 namespace TelnoLio.IKS
 {
@@ -66,6 +67,8 @@ namespace TelnoLio.IKS
                         mylogger.LogCritical(e.InnerException.InnerException.Message);
                 }
             }
+            // файловый логгер пишет в фоне: освобождение фабрики дописывает журнал до выхода
+            logger_factory.Dispose();
         }
 
         public static IWebHost BuildWebHost(string mainPath, string[]args)

@@ -47,8 +47,6 @@ namespace TelnoLio.IKS
         public void Configure(IApplicationBuilder app, IHostingEnvironment env, ILoggerFactory loggerFactory)
         {
             app.UseAuthentication();
-            loggerFactory.AddConsole(Configuration.GetSection("Logging"));
-            loggerFactory.AddDebug();
 
             app.UseExceptionHandler("/Home/Error");
             app.UseStatusCodePages();

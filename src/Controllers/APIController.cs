@@ -386,7 +386,7 @@ return Json("fail");
             strResult += srv.Code + ":" + await _dataService.PutPass(srv, pass, useAccessLevelsInsteadOfEntryPoints) +
                          ";";
           else
-            strResult += srv.Code + ":" + srv.LicenseError;
+            strResult += srv.Code + ":" + srv.LicenseError + ";";
         }
       }
 
@@ -712,7 +712,7 @@ return Json("fail");
           if (srv.IsLicensed)
             strResult += srv.Code + ":" + await _dataService.PutMVPass(srv, matValuePass, issuePass) + ";";
           else
-            strResult += srv.Code + ":" + srv.LicenseError;
+            strResult += srv.Code + ":" + srv.LicenseError + ";";
         }
       }
 
@@ -825,7 +825,7 @@ return Json("fail");
           if (srv.IsLicensed)
             strResult += srv.Code + ":" + await _dataService.PutCarPass(srv, carPass, issuePass) + ";";
           else
-            strResult += srv.Code + ":" + srv.LicenseError;
+            strResult += srv.Code + ":" + srv.LicenseError + ";";
         }
       }
 

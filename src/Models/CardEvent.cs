@@ -38,7 +38,7 @@ namespace TelnoLio.IKS.Models
             this.CardCode = xml.Attribute("CARDCODE")?.Value;
             this.EntryPoint = new AccessPoint(xml);
             // DateTime is null when DATETIME is missing or unparsable.
-            this.DateTime = DateTime.TryParse(xml.Attribute("DATETIME")?.Value, out var dt) ? dt : (DateTime?)null;
+            this.DateTime = System.DateTime.TryParse(xml.Attribute("DATETIME")?.Value, out var dt) ? dt : (DateTime?)null;
             this.MsgText = xml.Attribute("MSGTEXT")?.Value;
             // MsgCode and MsgType fall back to 0 on a bad or missing value, so 0 also means
             // unknown.

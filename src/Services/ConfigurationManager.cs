@@ -149,6 +149,7 @@ namespace TelnoLio.IKS.Services
                 serv.Code = $"{parseCode} ({iter++})";
             }
 
+            serv.Id = Guid.NewGuid();
             servers.Add(serv);
             WriteServers(servers);
         }

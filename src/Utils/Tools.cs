@@ -11,7 +11,7 @@ using QRCoder;
 
 namespace TelnoLio.IKS.Utils
 {
-    public class Tools
+    public static class Tools
     {
         private static readonly Dictionary<char, char> NumCharsMapCyrToLat = new Dictionary<char, char>()
         {
@@ -20,7 +20,7 @@ namespace TelnoLio.IKS.Utils
             {'С', 'C'}, {'Т', 'T'}, {'У', 'Y'}, {'Х', 'X'}
         };
 
-        public static byte[] TransformPhoto(byte[] photoSource, int photoWidth)
+        public static byte[] TransformPhoto(this byte[] photoSource, int photoWidth)
         {
             byte[] result = null;
             try
@@ -49,7 +49,7 @@ namespace TelnoLio.IKS.Utils
             catch { }
             return result;
         }
-        public static string TranslitirateToLat(string token)
+        public static string TranslitirateToLat(this string token)
         {
             if(string.IsNullOrEmpty(token))
             {

@@ -1,0 +1,58 @@
+namespace TelnoLio.IKS.Utils
+{
+	/// <summary>
+	/// Типы устройств (device_type_id)
+	/// </summary>
+	public enum DeviceTypes
+	{
+		System = 0,
+		TV = 1,
+		TVGroup = 2,
+		Door = 3,
+		Gate = 4,
+		Controller = 5,
+		GuardShleif = 6,
+		MetalDetector = 7,
+		FireShleif = 8,
+		PanicButton = 9,
+		Relay = 10,
+		Plan = 11,
+		PanicIn = 12,
+		Section = 13,
+		AddrSmokeD = 14,
+		AddrTermoD = 15,
+		AddrFireButton = 16,
+		AddrShleif = 17,
+		FireGroup = 18,
+		Reader = 19,
+		Keyboard = 20,
+		DayGuard = 21,
+		Prohod = 22,
+		MndModule = 23,
+		ControlModule = 24,
+		Agent = 25,
+		Server = 26,
+		SectionsGroup = 27,
+		Ksk = 28,
+		Operator = 29,
+		User = 30,
+		LocalSection = 31,
+		AddrDevice = 32,
+		AddrNetDevice = 33,
+		GlobalSection = 34,
+		Marshrut = 35,
+		ControlPoint = 36,
+		UPR4X4 = 37,
+		STRELEC = 38,
+		PROPISKA = 39,
+		NetGroup = 40,
+		ELSYSMB = 41,
+		SerialPort = 42,
+		Group = 43,
+		ESAPanel = 44,
+		MESAPanel = 45,
+		Scenario = 46,
+		OPSGroup = 47,
+		Light = 48
+	}
+}
