@@ -1,0 +1,212 @@
+-- Stand-in for the access-control system's database (it is not part of this repo): only the tables,
+-- sequences and iks routines that the service's SQL names, with a small seed. Loaded by start.sh.
+set client_min_messages = warning;
+drop schema if exists common, operator, staff, driver, atd, protocol, iks cascade;
+create schema common;
+create schema operator;
+create schema staff;
+create schema driver;
+create schema atd;
+create schema protocol;
+create schema iks;
+
+-- Константы и параметры системы
+create table common.bconsts (name text primary key, value text);
+create table common.global_params (photowidth integer);
+
+-- Операторы
+create table operator.roles (operator_role_id integer primary key, name text);
+create table operator.role_privileges (operator_role_id integer, has_iks_login boolean);
+create table operator.operators (operator_id serial primary key, name text, password text, is_active boolean,
+  operator_role_id integer);
+
+-- Справочники: 1 должность, 2 категория персоны, 3 кем выдан документ, 4 вид пропуска,
+-- 6 подразделение, 7 организация, 14 тип ТМЦ
+create table staff.dictvals (dictvalid serial primary key, attributeid integer, attributeval text, dv_parentid integer);
+
+-- Персоны, карты, пропуска
+create table staff.person (personid serial primary key, name text, firstname text, secondname text, tableno text,
+  personcatid integer, postid integer, comments text, createdate timestamptz default now(), docissueorganid integer,
+  docser text, docno text, docissuedate timestamp, birthdate timestamp, birthplace text, address text, phone text,
+  photo bytea, addfld1 text, addfld2 text, addfld3 text, addfld4 text, addfld5 text, addfld6 text, addfld7 text,
+  addfld8 text, addfld9 text, addfld10 text, addfld11 text, addfld12 text, addfld13 text, addfld14 text,
+  addfld15 text, addfld16 text, addfld17 text, addfld18 text, addfld19 text, addfld20 text, depid integer);
+create table staff.card (cardid serial primary key, fullcardcode text unique);
+-- cardstatus: 1 выдан, 0 не выдан (карта возвращена); blocked/blockreason - блокировка
+create table staff.pass (passid serial primary key, personid integer, cardid integer, passtype integer,
+  startdate timestamptz, enddate timestamptz, cardstatus integer, alterdate timestamptz, createdate timestamptz,
+  accesslevel integer, pincode text, passkindid integer, blocked integer default 0, blockreason text);
+
+-- Уровни доступа и временные зоны
+create table staff.acclname (accesslevel serial primary key, accesslevelname text);
+create table staff.time_blocks (blockno serial primary key);
+create table staff.time_zones (blockno integer, starttime text, endtime text, saturday integer, sunday integer,
+  holiday integer);
+create table staff.pacclev (accesslevel integer, subdeviceno integer, blockno integer);
+
+-- Оборудование
+create table driver.types (driver_type_id integer primary key, name text);
+create table driver.instances (driver_instance_id integer primary key, driver_type_id integer);
+create table driver.devices (device_id integer primary key, parent_device_id integer, driver_instance_id integer,
+  name text, device_type_id integer, specific_params text);
+
+-- Учёт рабочего времени и события
+create table staff.control_areas (control_area_id integer primary key, name text);
+-- cardid хранит идентификатор пропуска (так соединяет запрос сервиса)
+create table atd.attendance (adatetime timestamptz, is_entrance integer, comments text, ctrlareid integer,
+  cardid integer, personid integer);
+create table protocol.messages (id serial primary key, date_time timestamptz, message_text text,
+  message_code_id integer, message_type_id integer, comments text, source_device_id integer, card_id integer,
+  device_type_id integer);
+create table protocol.attached_images (message_id integer, image bytea);
+
+-- Транспортные пропуска; status: 0 заявка, 1 выдан, 5 изъят
+create sequence staff.sq_pass_num_car_pass;
+create table staff.car_pass (cp_id serial primary key, passid integer, date_create timestamptz default now(),
+  startdate timestamptz, enddate timestamptz, status integer, pass_num text, order_num integer);
+create table staff.cars (cars_id serial primary key, regno text, car_model text, car_description text,
+  car_photo bytea, car_year integer, car_color_str text, car_weight text, car_volume text, car_owner_str text,
+  car_type_str text, ver_startdate timestamptz, rec_version integer);
+create table staff.car_pass_item (cp_id integer, cars_id integer, order_num integer);
+
+-- Пропуска на ТМЦ; status: 0 заявка, 1 выдан, 5 изъят
+create sequence staff.sq_pass_num_mat_values_pass;
+create table staff.mat_values_pass (vp_id serial primary key, passid integer, pass_num text, date_create timestamptz,
+  date_confirm timestamptz, operno integer, to_import integer, to_export integer, status integer,
+  startdate timestamptz, enddate timestamptz, org_dictvalid integer, mat_person_id integer);
+create table staff.mat_value (vpc_id serial primary key, vp_id integer, dictvalid integer, valfld1 text,
+  valfld2 text, valfld3 text, valfld4 text, valfld5 text, valfld6 text, valfld7 text, valfld8 text, valfld9 text,
+  valfld10 text, valfld11 text, valfld12 text, valfld13 text, valfld14 text, valfld15 text, valfld16 text,
+  valfld17 text, valfld18 text, valfld19 text, valfld20 text, order_num integer);
+
+-- Справочники и оргструктура ------------------------------------------------------------------------------
+
+-- Значение справочника по категории и имени (без учёта регистра) под заданным родителем
+create function iks.dv_find(pattributeid integer, pparentid integer, pname text) returns integer
+language sql stable as $$
+  select dictvalid from staff.dictvals
+  where attributeid = pattributeid and upper(attributeval) = upper(pname)
+    and coalesce(dv_parentid, 0) = coalesce(pparentid, 0)
+  order by dictvalid limit 1
+$$;
+
+-- Идентификатор по пути "A \ B \ C"; pcreate - создать недостающие уровни
+create function iks.dv_path(pattributeid integer, ppath text, pparentid integer, pcreate boolean) returns integer
+language plpgsql as $$
+declare
+  vname text;
+  vid integer := pparentid;
+  vfound integer;
+begin
+  foreach vname in array string_to_array(ppath, ' \ ') loop
+    vfound := iks.dv_find(pattributeid, vid, vname);
+    if vfound is null then
+      if not pcreate then
+        return null;
+      end if;
+      insert into staff.dictvals (attributeid, attributeval, dv_parentid)
+      values (pattributeid, vname, vid) returning dictvalid into vfound;
+    end if;
+    vid := vfound;
+  end loop;
+  return vid;
+end $$;
+
+create function iks.check_dictval(vattributeid integer, attrval text) returns integer
+language plpgsql as $$
+begin
+  if coalesce(trim(attrval), '') = '' then
+    return null;
+  end if;
+  return iks.dv_path(vattributeid, attrval, null, true);
+end $$;
+
+create function iks.get_fulldvname(pattributeid integer, pdepid integer, out pfullname text,
+  out pparentorgfullname text)
+language sql stable as $$
+  with recursive up as (
+    select dictvalid, attributeid, attributeval, dv_parentid, 0 as lvl from staff.dictvals where dictvalid = pdepid
+    union all
+    select d.dictvalid, d.attributeid, d.attributeval, d.dv_parentid, up.lvl + 1
+    from staff.dictvals d join up on d.dictvalid = up.dv_parentid
+  )
+  select string_agg(attributeval, ' \ ' order by lvl desc) filter (where attributeid = pattributeid),
+         string_agg(attributeval, ' \ ' order by lvl desc) filter (where attributeid = 7 and pattributeid = 6)
+  from up
+$$;
+
+create function iks.check_orgdep(orgname text, depname text, out dep_id integer)
+language plpgsql as $$
+begin
+  if coalesce(trim(orgname), '') = '' then
+    return;
+  end if;
+  dep_id := iks.dv_path(7, orgname, null, true);
+  if coalesce(trim(depname), '') <> '' then
+    dep_id := iks.dv_path(6, depname, dep_id, true);
+  end if;
+end $$;
+
+create function iks.get_orgid(porgname text, out pdep_id integer)
+language sql as $$ select iks.dv_path(7, porgname, null, false) $$;
+
+create function iks.get_orgid_and_parent(porgname text, out pdep_id integer, out pparentid integer)
+language sql as $$
+  select id, case when id is null then -1 else (select dv_parentid from staff.dictvals where dictvalid = id) end
+  from (select iks.dv_path(7, porgname, null, false) as id) f
+$$;
+
+create function iks.get_depid(porgname text, pdepname text, out pdep_id integer)
+language sql as $$ select iks.dv_path(6, pdepname, iks.dv_path(7, porgname, null, false), false) $$;
+
+create function iks.get_depid_and_parent(porgname text, pdepname text, out pdep_id integer, out pparentid integer)
+language sql as $$
+  select id, case when id is null then -1 else (select dv_parentid from staff.dictvals where dictvalid = id) end
+  from (select iks.dv_path(6, pdepname, iks.dv_path(7, porgname, null, false), false) as id) f
+$$;
+
+create function iks.update_dictval(v_dictvalid integer, v_attributeid integer, v_attributeval text,
+  v_dv_parentid integer) returns void
+language sql as $$
+  update staff.dictvals set attributeid = v_attributeid, attributeval = v_attributeval,
+    dv_parentid = nullif(v_dv_parentid, 0)
+  where dictvalid = v_dictvalid
+$$;
+
+-- Удаляет значение вместе с вложенными уровнями
+create function iks.delete_dictval(v_dictvalid integer) returns void
+language sql as $$
+  with recursive down as (
+    select dictvalid from staff.dictvals where dictvalid = v_dictvalid
+    union all
+    select d.dictvalid from staff.dictvals d join down on d.dv_parentid = down.dictvalid
+  )
+  delete from staff.dictvals where dictvalid in (select dictvalid from down)
+$$;
+
+-- Начальные данные ----------------------------------------------------------------------------------------
+
+insert into common.bconsts (name, value) values
+  ('QR_PASS_FORMAT_TYPE', '0'), ('CARDACC_MIN_CODE_IDENT_LENGTH', '3'),
+  ('AUTO_PASS_NUM_CPI_WITHYEAR', '0'), ('AUTO_PASS_NUM_MVP_WITHYEAR', '0');
+insert into common.global_params (photowidth) values (200);
+
+insert into operator.roles (operator_role_id, name) values (1, 'Администратор'), (2, 'Наблюдатель');
+insert into operator.role_privileges (operator_role_id, has_iks_login) values (1, true), (2, false);
+insert into operator.operators (name, password, is_active, operator_role_id) values ('admin', 'admin', true, 1);
+
+insert into driver.types (driver_type_id, name) values (0, 'Система'), (2, 'Контроллеры СКУД');
+insert into driver.instances (driver_instance_id, driver_type_id) values (1, 2);
+insert into driver.devices (device_id, parent_device_id, driver_instance_id, name, device_type_id) values
+  (1, null, 1, 'Контроллер 1', 5),
+  (2, 1, 1, 'Дверь 101', 3),
+  (3, 2, 1, 'Считыватель входа 101', 19),
+  (4, 2, 1, 'Считыватель выхода 101', 19),
+  (5, 1, 1, 'Турникет проходной', 22),
+  (6, 5, 1, 'Считыватель турникета', 19);
+insert into staff.control_areas (control_area_id, name) values (1, 'Главный корпус');
+
+insert into staff.time_blocks (blockno) values (1);
+insert into staff.time_zones (blockno, starttime, endtime, saturday, sunday, holiday) values (1, '08:00:00', '20:00:00', 0, 0, 0);
+insert into staff.acclname (accesslevelname) values ('Полный доступ');
+insert into staff.pacclev (accesslevel, subdeviceno, blockno) values (1, 3, 1), (1, 4, 1), (1, 6, 1);
