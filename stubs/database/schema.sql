@@ -184,6 +184,172 @@ language sql as $$
   delete from staff.dictvals where dictvalid in (select dictvalid from down)
 $$;
 
+-- Персоны и пропуска ---------------------------------------------------------------------------------------
+
+-- Персона по ФИО и дате рождения (пустые части имени совпадают с пустыми)
+create function iks.find_person(pname text, pfirstname text, psecondname text, pbirthdate timestamp) returns integer
+language sql stable as $$
+  select personid from staff.person
+  where upper(coalesce(trim(name), '')) = upper(coalesce(trim(pname), ''))
+    and upper(coalesce(trim(firstname), '')) = upper(coalesce(trim(pfirstname), ''))
+    and upper(coalesce(trim(secondname), '')) = upper(coalesce(trim(psecondname), ''))
+    and birthdate is not distinct from pbirthdate
+  order by personid limit 1
+$$;
+
+-- Освобождает карту от любого пропуска; pcreatecard = 1 - заводит неизвестную карту
+create function iks.set_card_free(pcardno text, out pcardid integer, out perr_out text, pcreatecard integer)
+language plpgsql as $$
+begin
+  select cardid into pcardid from staff.card where fullcardcode = pcardno;
+  if pcardid is null then
+    if pcreatecard = 1 then
+      insert into staff.card (fullcardcode) values (pcardno) returning cardid into pcardid;
+    else
+      perr_out := 'Карта ' || pcardno || ' не найдена';
+    end if;
+    return;
+  end if;
+  update staff.pass set cardid = null, cardstatus = 0, alterdate = now() where cardid = pcardid;
+end $$;
+
+-- 1 - блокирует пропуск с картой с указанной причиной, 0 - разблокирует
+create function iks.msg_block_pass(pcardno text, pblockedid integer, pblockreason text, out perr_out text)
+language plpgsql as $$
+begin
+  update staff.pass set blocked = pblockedid, blockreason = case when pblockedid = 1 then pblockreason end,
+    alterdate = now()
+  where cardid = (select cardid from staff.card where fullcardcode = pcardno);
+  if not found then
+    perr_out := 'Пропуск с картой ' || pcardno || ' не найден';
+  end if;
+end $$;
+
+-- Выдаёт пропуск персоны указанного типа на карту
+create function iks.issue_pass(pname text, pfirstname text, psecondname text, pbirthdate timestamp,
+  ppasstype integer, pcardno text, out perr_out text)
+language plpgsql as $$
+declare
+  vpassid integer;
+  vcardid integer;
+begin
+  select passid into vpassid from staff.pass
+  where personid = iks.find_person(pname, pfirstname, psecondname, pbirthdate) and passtype = ppasstype
+  order by passid desc limit 1;
+  if vpassid is null then
+    perr_out := 'Пропуск персоны с таким типом не найден';
+    return;
+  end if;
+  select pcardid into vcardid from iks.set_card_free(pcardno, 1);
+  update staff.pass set cardid = vcardid, cardstatus = 1, createdate = now(), alterdate = now()
+  where passid = vpassid;
+end $$;
+
+-- Перезаписывает данные персоны; фото без нового значения остаётся прежним
+create function iks.recreate_person(pin_personid integer, pname text, pfirstname text, psecondname text,
+  ptableno text, pbirthdate timestamp, porg text, pdep text, ppost text, ppersoncat text, pcomments text,
+  paddress text, pbirthplace text, pphone text, pphoto bytea, pdocissueorgan text, pdocser text, pdocno text,
+  pdocissuedate timestamp, paddfield1 text, paddfield2 text, paddfield3 text, paddfield4 text, paddfield5 text, paddfield6 text, paddfield7 text, paddfield8 text, paddfield9 text, paddfield10 text, paddfield11 text, paddfield12 text, paddfield13 text, paddfield14 text, paddfield15 text, paddfield16 text, paddfield17 text, paddfield18 text, paddfield19 text, paddfield20 text,
+  out pout_personid integer, out perr_out text)
+language plpgsql as $$
+begin
+  update staff.person set name = pname, firstname = pfirstname, secondname = psecondname, tableno = ptableno,
+    birthdate = pbirthdate, depid = (select dep_id from iks.check_orgdep(porg, pdep)),
+    postid = iks.check_dictval(1, ppost), personcatid = iks.check_dictval(2, ppersoncat), comments = pcomments,
+    address = paddress, birthplace = pbirthplace, phone = pphone, photo = coalesce(pphoto, photo),
+    docissueorganid = iks.check_dictval(3, pdocissueorgan), docser = pdocser, docno = pdocno,
+    docissuedate = pdocissuedate,
+    addfld1 = paddfield1,
+    addfld2 = paddfield2,
+    addfld3 = paddfield3,
+    addfld4 = paddfield4,
+    addfld5 = paddfield5,
+    addfld6 = paddfield6,
+    addfld7 = paddfield7,
+    addfld8 = paddfield8,
+    addfld9 = paddfield9,
+    addfld10 = paddfield10,
+    addfld11 = paddfield11,
+    addfld12 = paddfield12,
+    addfld13 = paddfield13,
+    addfld14 = paddfield14,
+    addfld15 = paddfield15,
+    addfld16 = paddfield16,
+    addfld17 = paddfield17,
+    addfld18 = paddfield18,
+    addfld19 = paddfield19,
+    addfld20 = paddfield20
+  where personid = pin_personid
+  returning personid into pout_personid;
+  if pout_personid is null then
+    perr_out := 'Персона не найдена';
+  end if;
+end $$;
+
+-- Создаёт или обновляет персону, её карту и пропуск. Доступ - уровень paccesslevel, либо собственный уровень
+-- пропуска из точек прохода psubdevarray ("id;id;") с временной зоной pstarttime-pendtime ("1899.12.30 HH:mm:ss")
+create function iks.put_pass(pname text, pfirstname text, psecondname text, ptableno text, pbirthdate timestamp,
+  porg text, pdep text, ppost text, ppersoncat text, ppasscat text, pcomments text, paddress text,
+  pbirthplace text, pphone text, pphoto bytea, pdocissueorgan text, pdocser text, pdocno text,
+  pdocissuedate timestamp, pcardno text, ppasstype integer, pstarttime text, pendtime text, psaturday smallint,
+  psunday smallint, pholiday smallint, psubdevarray text, pdatefrom timestamptz, pdateto timestamptz,
+  paddfield1 text, paddfield2 text, paddfield3 text, paddfield4 text, paddfield5 text, paddfield6 text, paddfield7 text, paddfield8 text, paddfield9 text, paddfield10 text, paddfield11 text, paddfield12 text, paddfield13 text, paddfield14 text, paddfield15 text, paddfield16 text, paddfield17 text, paddfield18 text, paddfield19 text, paddfield20 text, ppincode text, paccesslevel bigint, out perr_out text)
+language plpgsql as $$
+declare
+  vpersonid integer := iks.find_person(pname, pfirstname, psecondname, pbirthdate);
+  vcardid integer;
+  vpassid integer;
+  vlevel integer;
+  vblock integer;
+begin
+  if vpersonid is null then
+    insert into staff.person (name) values (pname) returning personid into vpersonid;
+  end if;
+  perform iks.recreate_person(vpersonid, pname, pfirstname, psecondname, ptableno, pbirthdate, porg, pdep, ppost,
+    ppersoncat, pcomments, paddress, pbirthplace, pphone, pphoto, pdocissueorgan, pdocser, pdocno, pdocissuedate,
+    paddfield1, paddfield2, paddfield3, paddfield4, paddfield5, paddfield6, paddfield7, paddfield8, paddfield9, paddfield10, paddfield11, paddfield12, paddfield13, paddfield14, paddfield15, paddfield16, paddfield17, paddfield18, paddfield19, paddfield20);
+
+  if coalesce(pcardno, '') <> '' then
+    select cardid into vcardid from staff.card where fullcardcode = pcardno;
+    if vcardid is null then
+      insert into staff.card (fullcardcode) values (pcardno) returning cardid into vcardid;
+    end if;
+  end if;
+  select passid, accesslevel into vpassid, vlevel from staff.pass
+  where personid = vpersonid and cardid is not distinct from vcardid order by passid desc limit 1;
+
+  if paccesslevel is not null then
+    if not exists (select 1 from staff.acclname where accesslevel = paccesslevel) then
+      perr_out := 'Уровень доступа ' || paccesslevel || ' не найден';
+      return;
+    end if;
+    vlevel := paccesslevel;
+  else
+    if not exists (select 1 from staff.acclname where accesslevel = vlevel and accesslevelname like 'ИКС: %') then
+      insert into staff.acclname (accesslevelname) values ('ИКС: ' || concat_ws(' ', pname, pfirstname, psecondname))
+      returning accesslevel into vlevel;
+    end if;
+    select blockno into vblock from staff.pacclev where accesslevel = vlevel limit 1;
+    delete from staff.pacclev where accesslevel = vlevel;
+    delete from staff.time_zones where blockno = vblock;
+    delete from staff.time_blocks where blockno = vblock;
+    insert into staff.time_blocks default values returning blockno into vblock;
+    insert into staff.time_zones (blockno, starttime, endtime, saturday, sunday, holiday)
+    values (vblock, split_part(pstarttime, ' ', 2), split_part(pendtime, ' ', 2), psaturday, psunday, pholiday);
+    insert into staff.pacclev (accesslevel, subdeviceno, blockno)
+    select vlevel, d::integer, vblock from unnest(string_to_array(psubdevarray, ';')) d where d <> '';
+  end if;
+
+  if vpassid is null then
+    insert into staff.pass (personid, cardid) values (vpersonid, vcardid) returning passid into vpassid;
+  end if;
+  update staff.pass set passtype = ppasstype, startdate = pdatefrom, enddate = pdateto,
+    cardstatus = case when vcardid is null then 0 else 1 end,
+    createdate = case when vcardid is null then createdate else coalesce(createdate, now()) end,
+    alterdate = now(), accesslevel = vlevel, pincode = ppincode, passkindid = iks.check_dictval(4, ppasscat)
+  where passid = vpassid;
+end $$;
+
 -- Начальные данные ----------------------------------------------------------------------------------------
 
 insert into common.bconsts (name, value) values
@@ -206,7 +372,7 @@ insert into driver.devices (device_id, parent_device_id, driver_instance_id, nam
   (6, 5, 1, 'Считыватель турникета', 19);
 insert into staff.control_areas (control_area_id, name) values (1, 'Главный корпус');
 
-insert into staff.time_blocks (blockno) values (1);
+insert into staff.time_blocks default values;
 insert into staff.time_zones (blockno, starttime, endtime, saturday, sunday, holiday) values (1, '08:00:00', '20:00:00', 0, 0, 0);
 insert into staff.acclname (accesslevelname) values ('Полный доступ');
 insert into staff.pacclev (accesslevel, subdeviceno, blockno) values (1, 3, 1), (1, 4, 1), (1, 6, 1);
