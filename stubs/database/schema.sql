@@ -350,6 +350,77 @@ begin
   where passid = vpassid;
 end $$;
 
+-- Транспортные пропуска и пропуска на ТМЦ -------------------------------------------------------------------
+
+-- vcp_id = 0 - новый пропуск (его идентификатор возвращается в vcp_id), иначе обновление существующего
+create function iks.insertcarpass(inout vcp_id integer, vpassid integer, vorder_num integer, vstatus integer,
+  vpass_num text, vstartdate timestamptz, venddate timestamptz, out err_out text)
+language plpgsql as $$
+begin
+  if coalesce(vcp_id, 0) = 0 then
+    insert into staff.car_pass (passid, order_num, status, pass_num, startdate, enddate)
+    values (vpassid, vorder_num, vstatus, vpass_num, vstartdate, venddate) returning cp_id into vcp_id;
+    return;
+  end if;
+  update staff.car_pass set passid = vpassid, order_num = vorder_num, status = vstatus, pass_num = vpass_num,
+    startdate = vstartdate, enddate = venddate
+  where cp_id = vcp_id;
+  if not found then
+    err_out := 'ошибка: транспортный пропуск ' || vcp_id || ' не найден';
+  end if;
+end $$;
+
+create function iks.insertcar(vregno text, vcar_model text, vcar_description text, vcar_year integer,
+  vcar_color_str text, vcar_weight text, vcar_volume text, vcar_owner_str text, vcar_type_str text,
+  vver_startdate timestamptz, vrec_version integer, vphoto bytea, inout vcars_id integer)
+language sql as $$
+  insert into staff.cars (regno, car_model, car_description, car_year, car_color_str, car_weight, car_volume,
+    car_owner_str, car_type_str, ver_startdate, rec_version, car_photo)
+  values (vregno, vcar_model, vcar_description, vcar_year, vcar_color_str, vcar_weight, vcar_volume,
+    vcar_owner_str, vcar_type_str, vver_startdate, vrec_version, vphoto)
+  returning cars_id
+$$;
+
+create function iks.insertcpitem(vcars_id integer, vcp_id integer, vorder_num integer) returns void
+language sql as $$ insert into staff.car_pass_item (cp_id, cars_id, order_num) values (vcp_id, vcars_id, vorder_num) $$;
+
+create function iks.change_car_pass_status(passid integer, status integer) returns void
+language sql as $$ update staff.car_pass set status = $2 where cp_id = $1 $$;
+
+-- vvp_id = 0 - новый пропуск (его идентификатор возвращается в vvp_id), иначе обновление существующего
+create function iks.insertmvpass(inout vvp_id integer, voperno integer, vpassid integer, vpass_num text,
+  vdate_create timestamptz, vdate_confirm timestamptz, vmat_person_id integer, vto_import integer,
+  vto_export integer, vstatus integer, out err_out text)
+language plpgsql as $$
+begin
+  if coalesce(vvp_id, 0) = 0 then
+    insert into staff.mat_values_pass (operno, passid, pass_num, date_create, date_confirm, mat_person_id,
+      to_import, to_export, status)
+    values (voperno, vpassid, vpass_num, vdate_create, vdate_confirm, vmat_person_id, vto_import, vto_export,
+      vstatus)
+    returning vp_id into vvp_id;
+    return;
+  end if;
+  update staff.mat_values_pass set operno = voperno, passid = vpassid, pass_num = vpass_num,
+    date_confirm = vdate_confirm, mat_person_id = vmat_person_id, to_import = vto_import, to_export = vto_export,
+    status = vstatus
+  where vp_id = vvp_id;
+  if not found then
+    err_out := 'ошибка: пропуск на ТМЦ ' || vvp_id || ' не найден';
+  end if;
+end $$;
+
+create function iks.insertmatvalue(inout vvpc_id integer, vvp_id integer, vdictvalid integer, vvalfld1 text, vvalfld2 text, vvalfld3 text, vvalfld4 text, vvalfld5 text, vvalfld6 text, vvalfld7 text, vvalfld8 text, vvalfld9 text, vvalfld10 text,
+  vorder_num integer)
+language sql as $$
+  insert into staff.mat_value (vp_id, dictvalid, valfld1, valfld2, valfld3, valfld4, valfld5, valfld6, valfld7, valfld8, valfld9, valfld10, order_num)
+  values (vvp_id, vdictvalid, vvalfld1, vvalfld2, vvalfld3, vvalfld4, vvalfld5, vvalfld6, vvalfld7, vvalfld8, vvalfld9, vvalfld10, vorder_num)
+  returning vpc_id
+$$;
+
+create function iks.change_mat_values_pass_status(passid integer, status integer) returns void
+language sql as $$ update staff.mat_values_pass set status = $2 where vp_id = $1 $$;
+
 -- Начальные данные ----------------------------------------------------------------------------------------
 
 insert into common.bconsts (name, value) values
