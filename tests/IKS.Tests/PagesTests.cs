@@ -5,9 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Hosting.Internal;
 using TelnoLio.IKS.Models;
-using TelnoLio.IKS.Services;
 using Xunit;
 
 namespace TelnoLio.IKS.Tests
@@ -41,7 +39,7 @@ namespace TelnoLio.IKS.Tests
             Assert.Contains("Отсутствует файл лицензии", list);
             Assert.Contains("SRV1", ServersXml);
 
-            var id = new ConfigurationManager(new HostingEnvironment { WebRootPath = _host.WebRoot }).GetServers().Single().Id;
+            var id = _host.Config.GetServers().Single().Id;
             var edit = Fields("SRV2", "other");
             edit["Id"] = id.ToString();
             var edited = await _host.PostForm("/BastionServers/Edit?id=" + id, "/BastionServers/EditPg", edit);
@@ -82,7 +80,7 @@ namespace TelnoLio.IKS.Tests
         [Fact]
         public async Task LoginAgainstUnreachableServerShowsFormWithErrors()
         {
-            new ConfigurationManager(new HostingEnvironment { WebRootPath = _host.WebRoot }).AddServer(new BastionPostgreSqlDbServer
+            _host.Config.AddServer(new BastionPostgreSqlDbServer
             {
                 Code = "AUTH", IP = "127.0.0.1", Port = "1", DataBaseName = "none", UserName = "iks", Password = "x", IsAuthenticationServer = true
             });

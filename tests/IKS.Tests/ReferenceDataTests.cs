@@ -5,9 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
-using Microsoft.AspNetCore.Hosting.Internal;
 using TelnoLio.IKS.Models;
-using TelnoLio.IKS.Services;
 using TelnoLio.IKS.Utils;
 using Xunit;
 using static TelnoLio.IKS.Tests.Database;
@@ -22,7 +20,7 @@ namespace TelnoLio.IKS.Tests
         {
             using (var host = new ServiceHost())
             {
-                new ConfigurationManager(new HostingEnvironment { WebRootPath = host.WebRoot }).AddServer(Server());
+                host.Config.AddServer(Server());
                 var page = await host.Send(HttpMethod.Post, "/Login", new FormUrlEncodedContent(new Dictionary<string, string>
                 {
                     ["Opername"] = "admin", ["Password"] = "admin", ["returnUrl"] = "/BastionServers"

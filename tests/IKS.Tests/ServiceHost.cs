@@ -8,7 +8,9 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Hosting.Internal;
 using Microsoft.AspNetCore.TestHost;
+using TelnoLio.IKS.Services;
 
 namespace TelnoLio.IKS.Tests
 {
@@ -19,6 +21,10 @@ namespace TelnoLio.IKS.Tests
     {
         public readonly string ContentRoot = Path.Combine(Path.GetTempPath(), "iks-host-" + Guid.NewGuid());
         public string WebRoot => Path.Combine(ContentRoot, "wwwroot");
+        /// <summary>
+        /// The servers file and licence state of this host, as the service itself reads them.
+        /// </summary>
+        public ConfigurationManager Config => new ConfigurationManager(new HostingEnvironment { WebRootPath = WebRoot });
         private readonly TestServer _server;
         public readonly HttpClient Client;
 
