@@ -40,6 +40,8 @@ namespace TelnoLio.IKS
                     options.AccessDeniedPath = new PathString($"/Home/AccessDenied/");
 
                     options.ExpireTimeSpan = TimeSpan.FromDays(1);
+                    // методы API меняют данные и по GET: куки авторизации не отправляются при переходах с чужих сайтов
+                    options.Cookie.SameSite = SameSiteMode.Strict;
                 });
             services.AddMvc();
             services.AddHttpContextAccessor();

@@ -122,7 +122,7 @@ namespace TelnoLio.IKS.Controllers
             // case, gets a JSON string instead, so programmatic clients do not receive HTML.
             if (!string.IsNullOrEmpty(returnUrl) && !returnUrl.ToLower().Contains("api"))
             {
-                return Redirect("/Login?returnurl=" + returnUrl);
+                return Redirect("/Login?returnurl=" + Uri.EscapeDataString(returnUrl));
             }
 
             return Json("unauthorized");

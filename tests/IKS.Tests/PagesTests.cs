@@ -29,6 +29,7 @@ namespace TelnoLio.IKS.Tests
         {
             var login = await _host.Send(HttpMethod.Get, "/Login", follow: false);
             Assert.Equal("/BastionServers", login.Headers.Location.OriginalString);
+            Assert.Contains("samesite=strict", string.Join(";", login.Headers.GetValues("Set-Cookie")));
             Assert.Contains("Внимание! Не сконфигурировано ни одного сервера авторизации", await _host.Text("/BastionServers"));
 
             var created = await _host.PostForm("/BastionServers/CreatePg", "/BastionServers/CreatePg", Fields("SRV1", "bastion"));
@@ -51,6 +52,9 @@ namespace TelnoLio.IKS.Tests
 
             Assert.Contains("DeleteConfirmed?id=" + id, await _host.Text("/BastionServers/Delete?id=" + id));
             await _host.Send(HttpMethod.Get, "/BastionServers/DeleteConfirmed?id=" + id);
+            Assert.Contains("SRV2", ServersXml);
+            var deleted = await _host.PostForm("/BastionServers/Delete?id=" + id, "/BastionServers/DeleteConfirmed?id=" + id, new Dictionary<string, string>());
+            Assert.Equal(HttpStatusCode.Redirect, deleted.StatusCode);
             Assert.DoesNotContain("SRV2", await _host.Text("/BastionServers"));
             Assert.DoesNotContain("SRV2", ServersXml);
         }
@@ -70,7 +74,7 @@ namespace TelnoLio.IKS.Tests
         {
             var page = await _host.Send(HttpMethod.Get, "/BastionServers", follow: false);
             var unauthorized = await _host.Send(HttpMethod.Get, page.Headers.Location.PathAndQuery, follow: false);
-            Assert.Equal("/Login?returnurl=/BastionServers", unauthorized.Headers.Location.OriginalString);
+            Assert.Equal("/Login?returnurl=%2FBastionServers", unauthorized.Headers.Location.OriginalString);
             Assert.Equal("\"unauthorized\"", await (await _host.Send(HttpMethod.Get, "/api/GetServers")).Content.ReadAsStringAsync());
 
             await _host.Send(HttpMethod.Get, "/Login");

@@ -93,7 +93,8 @@ namespace IKS.Controllers
         }
 
         [Authorize]
-        [HttpGet("DeleteConfirmed")]
+        [HttpPost("DeleteConfirmed")]
+        [ValidateAntiForgeryToken]
         public IActionResult DeleteConfirmed(System.Guid id)
         {
             _configurationManager.DeleteServer(id);
