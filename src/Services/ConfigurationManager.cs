@@ -42,7 +42,7 @@ namespace TelnoLio.IKS.Services
                         return ser.ReadObject(fs) as List<BaseDbServer>;
                     }
                 }
-                catch
+                catch (FileNotFoundException)
                 {
                     return null;
                 }
@@ -51,9 +51,9 @@ namespace TelnoLio.IKS.Services
 
         private void WriteServers(IEnumerable<BaseDbServer> servers)
         {
-            File.Delete(Path.Combine(_hostEnv.WebRootPath, Consts.ServersFileName));
             lock (_serversLocker)
             {
+                File.Delete(Path.Combine(_hostEnv.WebRootPath, Consts.ServersFileName));
                 using (FileStream fs = new FileStream(Path.Combine(_hostEnv.WebRootPath, Consts.ServersFileName), FileMode.CreateNew))
                 {
                     DataContractSerializer ser = new DataContractSerializer(typeof(List<BaseDbServer>));
@@ -95,7 +95,11 @@ namespace TelnoLio.IKS.Services
         public void UpdateServer(BaseDbServer newServerData)
         {
             var servers = ReadServers();
-            var item = servers.FirstOrDefault(srv => srv.Id.Equals(newServerData.Id));
+            var item = servers?.FirstOrDefault(srv => srv.Id.Equals(newServerData.Id));
+            if (item == null)
+            {
+                return;
+            }
             item.Code = newServerData.Code;
             item.Name = newServerData.Name;
             item.IP = newServerData.IP;
@@ -126,7 +130,7 @@ namespace TelnoLio.IKS.Services
 
         public void DeleteServer(Guid id)
         {
-            var servers = ReadServers()?.ToList();
+            var servers = ReadServers()?.ToList() ?? new List<BaseDbServer>();
             var item = servers.FirstOrDefault(x => x.Id == id);
             servers.Remove(item);
             WriteServers(servers);

@@ -81,6 +81,16 @@ namespace TelnoLio.IKS.Tests
         }
 
         [Fact]
+        public void UnreadableServersFileIsNotOverwritten()
+        {
+            var path = Path.Combine(_webRoot, Consts.ServersFileName);
+            File.WriteAllText(path, "<ArrayOfBaseDbServer");
+            Assert.ThrowsAny<Exception>(() => _config.AddServer(Server("A")));
+            Assert.ThrowsAny<Exception>(() => _config.GetServers());
+            Assert.Equal("<ArrayOfBaseDbServer", File.ReadAllText(path));
+        }
+
+        [Fact]
         public void PasswordIsStoredEncrypted()
         {
             _config.AddServer(Server("A"));
