@@ -50,13 +50,10 @@ namespace TelnoLio.IKS.Models
             
             CardCode = xml.Attribute("CARDCODE")?.Value;
             
-            // Although PassType and CardStatus are nullable, these parses always assign a value,
-            // so a missing attribute gives 0 rather than null.
-            int.TryParse(xml.Attribute("PASSTYPE")?.Value, out int passType);
-            PassType = passType;
+            // A missing or non-numeric PassType or CardStatus stays null.
+            PassType = int.TryParse(xml.Attribute("PASSTYPE")?.Value, out int passType) ? passType : (int?)null;
             
-            int.TryParse(xml.Attribute("CARDSTATUS")?.Value, out int status);
-            CardStatus = status;
+            CardStatus = int.TryParse(xml.Attribute("CARDSTATUS")?.Value, out int status) ? status : (int?)null;
         }
     }
 }

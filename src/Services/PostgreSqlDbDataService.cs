@@ -544,7 +544,7 @@ and m.device_type_id <> 0 and m.source_device_id = d.device_id and m.card_id <> 
                 };
                 dynamic depNameData = await ExecuteOperation("iks.get_fulldvname", pars, srv, CommandType.StoredProcedure);
                 org.OrgName = depNameData["PFULLNAME"]?.ToString();
-                if (string.IsNullOrEmpty(filter) || org.OrgName.ToUpper().Contains(filter.ToUpper())) retValOrgs.Add(org);
+                if (string.IsNullOrEmpty(filter) || org.OrgName?.ToUpper().Contains(filter.ToUpper()) == true) retValOrgs.Add(org);
             }
 
             return retValOrgs.ToList();
@@ -1087,7 +1087,9 @@ left join driver.types dr on dr.driver_type_id = d.driver_type_id where dr.drive
                                 CreateParameter("vcp_id", passId),
                                 CreateParameter("vorder_num", carOrderNum)
                             };
-                        await ExecuteOperation("iks.insertcpitem", p, srv, CommandType.StoredProcedure);
+                        var res3 = await ExecuteOperation("iks.insertcpitem", p, srv, CommandType.StoredProcedure);
+                        if (!res3.IsOkResult())
+                            return $@"ошибка при добавлении ТС в транспортный пропуск: {res3.Result}";
                     }
                     carOrderNum++;
                 }
@@ -1284,11 +1286,13 @@ where cp.cp_id = :cp_id", new[] { CreateParameter("cp_id", pass.Id) }, srv);
                     CreateParameter("enddate",  matValuePass.EndDate),
                     CreateParameter("vp_id", passId)
                 };
-            await ExecuteOperation(
+            res = await ExecuteOperation(
                 @"update staff.mat_values_pass set org_dictvalid = :depid, startdate = :startdate,
 enddate = :enddate where vp_id = :vp_id", p,
                 srv,
                 CommandType.Text);
+            if (!res.IsOkResult())
+                return $@"ошибка создания пропуска на ТМЦ: {res.Result}";
 
             #endregion Создание/обновление разового пропуска
 
@@ -1324,6 +1328,8 @@ enddate = :enddate where vp_id = :vp_id", p,
                         var matValueId = -1;
                         if (res1.IsOkResult() && res1["vvpc_id"] != null)
                             int.TryParse(res1["vvpc_id"].ToString(), out matValueId);
+                        if (matValueId == -1)
+                            return "ошибка при добавлении ТМЦ в пропуск на ТМЦ";
                         p = new[]
                             {
                                 CreateParameter("valfld11", matvalue.ValFld11),
@@ -1338,9 +1344,11 @@ enddate = :enddate where vp_id = :vp_id", p,
                                 CreateParameter("valfld20", matvalue.ValFld20),
                                 CreateParameter("vpc_id", matValueId)
                             };
-                        await ExecuteOperation(@"update staff.mat_value set valfld11 = :valfld11, valfld12 = :valfld12,
+                        var res3 = await ExecuteOperation(@"update staff.mat_value set valfld11 = :valfld11, valfld12 = :valfld12,
 valfld13 = :valfld13, valfld14 = :valfld14, valfld15 = :valfld15, valfld16 = :valfld16, valfld17 = :valfld17, valfld18 = :valfld18,
 valfld19 = :valfld19, valfld20 = :valfld20 where vpc_id = :vpc_id", p, srv, CommandType.Text);
+                        if (!res3.IsOkResult())
+                            return $@"ошибка при добавлении ТМЦ в пропуск на ТМЦ: {res3.Result}";
                     }
                     mvOrderNum++;
                 }

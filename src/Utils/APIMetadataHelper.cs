@@ -107,9 +107,10 @@ namespace TelnoLio.IKS.Utils
             result.Add("<div style=\"white-space: pre-wrap\">");
             if (typet == null)
             {
+                result.Add("</div>");
                 return result;
             }
-            result.Add("<b>" + typet.Name + "</b> (" + typet.GetCustomAttribute<IKSBastionObjectAttribute>().Description + ")");
+            result.Add("<b>" + typet.Name + "</b> (" + typet.GetCustomAttribute<IKSBastionObjectAttribute>()?.Description + ")");
             result.Add("{");
             foreach (var p in typet.GetProperties())
             {

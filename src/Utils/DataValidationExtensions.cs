@@ -478,6 +478,7 @@ namespace TelnoLio.IKS.Utils
 				using (var ms = new MemoryStream(imageBytes))
 				{
 					image = Image.FromStream(ms);
+					image.Dispose();
 				}
 			}
 			catch

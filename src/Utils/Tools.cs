@@ -27,12 +27,12 @@ namespace TelnoLio.IKS.Utils
             {
                 using (MemoryStream memoryStreamSource = new MemoryStream(photoSource))
                 {
-                    System.Drawing.Image imgSource = System.Drawing.Image.FromStream(memoryStreamSource);
+                    using System.Drawing.Image imgSource = System.Drawing.Image.FromStream(memoryStreamSource);
                     int photoTargetHeigt = imgSource.Height * photoWidth / imgSource.Width;
 
-                    var resizedPhoto = new Bitmap(photoWidth, photoTargetHeigt);
+                    using var resizedPhoto = new Bitmap(photoWidth, photoTargetHeigt);
                     resizedPhoto.MakeTransparent(System.Drawing.Color.Black);
-                    var canvas = System.Drawing.Graphics.FromImage(resizedPhoto);
+                    using var canvas = System.Drawing.Graphics.FromImage(resizedPhoto);
                     canvas.Clear(System.Drawing.Color.FromArgb(0, 255, 255, 255)); // transparent
                     canvas.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
                     canvas.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
@@ -116,8 +116,7 @@ namespace TelnoLio.IKS.Utils
             using (QRCodeData qrCodeData = qrGenerator.CreateQrCode(dataMessage, QRCodeGenerator.ECCLevel.L, false, false))
             using (QRCode qrCode = new QRCode(qrCodeData))
             {
-                Bitmap qrCodeImage = qrCode.GetGraphic(6);
-
+                using (Bitmap qrCodeImage = qrCode.GetGraphic(6))
                 using(MemoryStream bitmapStream = new MemoryStream())
                 {
                     qrCodeImage.Save(bitmapStream, System.Drawing.Imaging.ImageFormat.Png);
