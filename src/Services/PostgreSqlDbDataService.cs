@@ -15,7 +15,7 @@ namespace TelnoLio.IKS.Services
     {
         public async Task<bool> Authenticate(BaseDbServer srv, string opername, string pwd)
         {
-            var operators = await GetObjects<SomeDbData>(@"select o.operator_id
+            var operators = await GetObjects<DbOperationResult>(@"select o.operator_id
 from operator.operators o
 left join operator.roles r on o.operator_role_id = r.operator_role_id
 left join operator.role_privileges rp on r.operator_role_id = rp.operator_role_id
@@ -76,14 +76,13 @@ where o.is_active = true and o.name = :OPERNAME and o.password = :PWD and rp.has
 
         public async Task<IEnumerable<DictVal>> GetDictVals(BaseDbServer srv, int? category)
         {
-            var dictVals = await GetObjects<DictVal>(category is null 
+            return await GetObjects<DictVal>(category is null 
                     ? "select attributeid as category, attributeval as value from staff.dictvals"
                     : @"select attributeid as category, attributeval as value from staff.dictvals
 where attributeid = :CATEGORY", 
                 new[] { CreateParameter("category", category) },
                 srv,
                 false);
-            return dictVals;
         }
 
         #endregion Dictval
@@ -159,13 +158,10 @@ where 1=1 ";
                 pars.Add(CreateParameter("startdateto", startDateTo.Value));
             }
             sql += "limit :MAXCOUNT - :STARTFROM offset :STARTFROM - 1";
-            var maxcount = 0;
             startFrom = !startFrom.HasValue || startFrom == 0 ? 1 : startFrom;
-            maxcount += startFrom.Value;
-            pars.Add(CreateParameter("maxcount", maxCount.HasValue ? maxCount.Value + maxcount : int.MaxValue));
+            pars.Add(CreateParameter("maxcount", maxCount.HasValue ? maxCount.Value + startFrom.Value : int.MaxValue));
             pars.Add(CreateParameter("startfrom", startFrom.Value));
-            var passes = await ExpandPasses(srv, await GetObjects<PassExtended>(sql, pars, srv, false));
-            return passes;
+            return await ExpandPasses(srv, await GetObjects<PassExtended>(sql, pars, srv, false));
         }
 
         public async Task<IEnumerable<Pass>> ExpandPasses(BaseDbServer srv, IEnumerable<PassExtended> extendedPasses)
@@ -292,14 +288,13 @@ and <secondname_condition> and <tableno_condition> and <birthdate_condition>".Re
         public async Task<IEnumerable<Pass>> GetPassesByPerson(BaseDbServer srv, string name, string firstName, string secondName, DateTime? birthDate, string tableno, bool? withoutPhoto)
         {
             var personId = await GetPersonId(srv, name, firstName, secondName, birthDate, tableno);
-            return personId.HasValue ? await ExpandPasses(srv, await GetObjects<PassExtended>(GetSqlSelectPasses((withoutPhoto != true)) + " and p.personid = :personid", new[] { CreateParameter("personid", personId) }, srv, false)) : Array.Empty<Pass>();
+            return personId.HasValue ? await ExpandPasses(srv, await GetObjects<PassExtended>(GetSqlSelectPasses(withoutPhoto != true) + " and p.personid = :personid", new[] { CreateParameter("personid", personId) }, srv, false)) : Array.Empty<Pass>();
         }
 
         public async Task<IEnumerable<Pass>> GetPassesByCardCode(BaseDbServer srv, string cardCode, bool? withoutPhoto)
         {
-            var passes = await ExpandPasses(srv, await GetObjects<PassExtended>(GetSqlSelectPasses((withoutPhoto != true)) + " and c.fullcardcode = :cardcode",
+            return await ExpandPasses(srv, await GetObjects<PassExtended>(GetSqlSelectPasses(withoutPhoto != true) + " and c.fullcardcode = :cardcode",
                 new[] { CreateParameter("cardcode", cardCode.ToUpper()) }, srv, false));
-            return passes;
         }
 
         public async Task<long> GetPassCount(BaseDbServer srv, int? cardStatus, int? passType)
@@ -573,7 +568,7 @@ and m.device_type_id <> 0 and m.source_device_id = d.device_id and m.card_id <> 
             var data = await ExecuteOperation("iks.get_orgid_and_parent", pars, srv, CommandType.StoredProcedure);
             if (!data.IsOkResult()) return data.Result;
             if (!int.TryParse(data["PDEP_ID"]?.ToString(), out var orgid)) return "Организация не найдена";
-            int.TryParse(data["PPARENTID"].ToString(), out var parenid);
+            int.TryParse(data["PPARENTID"].ToString(), out var parentId);
 
             var orgnames = org.OrgName.Replace(" \\ ", "∰").Split('∰');
             var newOrgName = string.Join(" \\ ", orgnames, 0, orgnames.Length - 1);
@@ -586,16 +581,16 @@ and m.device_type_id <> 0 and m.source_device_id = d.device_id and m.card_id <> 
                 CreateParameter("pparentid","", ParameterDirection.Output)
             };
             data = await ExecuteOperation("iks.get_orgid_and_parent", pars, srv, CommandType.StoredProcedure);
-            var dep = -1;
-            if (data.IsOkResult()) int.TryParse(data["PPARENTID"].ToString(), out dep);
-            if (dep != -1) return "Такая организация уже существует";
+            var existingParentId = -1;
+            if (data.IsOkResult()) int.TryParse(data["PPARENTID"].ToString(), out existingParentId);
+            if (existingParentId != -1) return "Такая организация уже существует";
 
             pars = new[]
             {
                 CreateParameter("v_dictvalid", orgid),
                 CreateParameter("v_attributeid", 7),
                 CreateParameter("v_attributeval", orgNewName),
-                CreateParameter("v_dv_parentid", parenid)
+                CreateParameter("v_dv_parentid", parentId)
             };
             var res = await ExecuteOperation("iks.update_dictval", pars, srv, CommandType.StoredProcedure);
 
@@ -668,7 +663,7 @@ and m.device_type_id <> 0 and m.source_device_id = d.device_id and m.card_id <> 
             var data = await ExecuteOperation("iks.get_depid_and_parent", pars, srv, CommandType.StoredProcedure);
             if (!data.IsOkResult()) return data.Result;
             if (!int.TryParse(data["pdep_id"]?.ToString(), out var depid)) return "Организация не найдена";
-            int.TryParse(data["pparentid"].ToString(), out var parenid);
+            int.TryParse(data["pparentid"].ToString(), out var parentId);
 
             var depnames = dep.DepName.Replace(" \\ ", "∰").Split('∰');
             var newDepName = string.Join(" \\ ", depnames, 0, depnames.Length - 1);
@@ -682,16 +677,16 @@ and m.device_type_id <> 0 and m.source_device_id = d.device_id and m.card_id <> 
                 CreateParameter("pparentid","", ParameterDirection.Output)
             };
             data = await ExecuteOperation("iks.get_depid_and_parent", pars, srv, CommandType.StoredProcedure);
-            var dep1 = -1;
-            if (data.IsOkResult()) int.TryParse(data["pparentid"].ToString(), out dep1);
-            if (dep1 != -1) return "Такое подразделение уже существует";
+            var existingParentId = -1;
+            if (data.IsOkResult()) int.TryParse(data["pparentid"].ToString(), out existingParentId);
+            if (existingParentId != -1) return "Такое подразделение уже существует";
 
             pars = new[]
             {
                 CreateParameter("v_dictvalid", depid),
                 CreateParameter("v_attributeid", 6),
                 CreateParameter("v_attributeval", departNewName),
-                CreateParameter("v_dv_parentid", parenid)
+                CreateParameter("v_dv_parentid", parentId)
             };
             var res = await ExecuteOperation("iks.update_dictval", pars, srv, CommandType.StoredProcedure);
 
@@ -880,8 +875,7 @@ left join driver.types dr on dr.driver_type_id = d.driver_type_id where dr.drive
                 Password = bsrv.Password,
                 Timeout = 1024
             };
-            var conn = new NpgsqlConnectionStringBuilder(builder.ConnectionString);
-            return new NpgsqlConnection(conn.ConnectionString);
+            return new NpgsqlConnection(builder.ConnectionString);
         }
         public DbParameter CreateParameter(string name, object value, ParameterDirection direction = ParameterDirection.Input, bool isDateWithTz = true)
         {
@@ -924,9 +918,9 @@ left join driver.types dr on dr.driver_type_id = d.driver_type_id where dr.drive
             }
             return bastionObjects;
         }
-        private async Task<SomeDbData> ExecuteOperation(string sql, IEnumerable<DbParameter> pars, BaseDbServer srv, CommandType commandType, bool returnAllReaderData = false)
+        private async Task<DbOperationResult> ExecuteOperation(string sql, IEnumerable<DbParameter> pars, BaseDbServer srv, CommandType commandType, bool returnAllReaderData = false)
         {
-            var data = new SomeDbData();
+            var data = new DbOperationResult();
             using (var conn = GetConnection(srv))
             {
                 if (conn == null)
@@ -1030,16 +1024,16 @@ left join driver.types dr on dr.driver_type_id = d.driver_type_id where dr.drive
                     CreateParameter("venddate", carPass.EndDate),
                     CreateParameter("err_out","", ParameterDirection.Output)
                 };
-            dynamic res2 = await ExecuteOperation("iks.insertcarpass", p, srv, CommandType.StoredProcedure);
-            if (!res2.IsOkResult())
-                return $@"ошибка создания транспортного пропуска: {res2.Result}";
-            if (!string.IsNullOrEmpty(res2["err_out"]?.ToString()))
-                return res2["err_out"].ToString();
+            dynamic passResult = await ExecuteOperation("iks.insertcarpass", p, srv, CommandType.StoredProcedure);
+            if (!passResult.IsOkResult())
+                return $@"ошибка создания транспортного пропуска: {passResult.Result}";
+            if (!string.IsNullOrEmpty(passResult["err_out"]?.ToString()))
+                return passResult["err_out"].ToString();
             if (passId == 0)
             {
                 var newpassid = 0;
-                if (passId == 0 && res2["vcp_id"] != null)
-                    int.TryParse(res2["vcp_id"].ToString(), out newpassid);
+                if (passResult["vcp_id"] != null)
+                    int.TryParse(passResult["vcp_id"].ToString(), out newpassid);
                 passId = newpassid;
             }
 
@@ -1073,11 +1067,11 @@ left join driver.types dr on dr.driver_type_id = d.driver_type_id where dr.drive
                                 CreateParameter("vphoto", !string.IsNullOrEmpty(car.CarPhoto) ? Convert.FromBase64String(car.CarPhoto).TransformPhoto(mw) : null),
                                 CreateParameter("vcars_id", 0, ParameterDirection.InputOutput)
                             };
-                        var res1 = await ExecuteOperation("iks.insertcar", p, srv,
+                        var carResult = await ExecuteOperation("iks.insertcar", p, srv,
                         CommandType.StoredProcedure);
                         var carId = -1;
-                        if (res1.IsOkResult() && res1["vcars_id"] != null)
-                            int.TryParse(res1["vcars_id"].ToString(), out carId);
+                        if (carResult.IsOkResult() && carResult["vcars_id"] != null)
+                            int.TryParse(carResult["vcars_id"].ToString(), out carId);
                         if (carId == -1)
                             return "ошибка при добавлении ТС в транспортный пропуск";
                         //Привязываем созданное ТС к пропуску
@@ -1087,9 +1081,9 @@ left join driver.types dr on dr.driver_type_id = d.driver_type_id where dr.drive
                                 CreateParameter("vcp_id", passId),
                                 CreateParameter("vorder_num", carOrderNum)
                             };
-                        var res3 = await ExecuteOperation("iks.insertcpitem", p, srv, CommandType.StoredProcedure);
-                        if (!res3.IsOkResult())
-                            return $@"ошибка при добавлении ТС в транспортный пропуск: {res3.Result}";
+                        var itemResult = await ExecuteOperation("iks.insertcpitem", p, srv, CommandType.StoredProcedure);
+                        if (!itemResult.IsOkResult())
+                            return $@"ошибка при добавлении ТС в транспортный пропуск: {itemResult.Result}";
                     }
                     carOrderNum++;
                 }
@@ -1097,7 +1091,7 @@ left join driver.types dr on dr.driver_type_id = d.driver_type_id where dr.drive
 
             #endregion Создание машин
 
-            return res2.Result;
+            return passResult.Result;
         }
 
         private async Task<IEnumerable<CarPass>> GetCarPasses(BaseDbServer srv, string parameter, string value)
@@ -1115,7 +1109,6 @@ where <parameter> = <value>"
                     .Replace("<value>", value), null, srv);
             foreach (var pass in passes)
             {
-                var c = pass;
                 var cars = await GetObjects<Car>(
                     @"select c.regno, c.car_model as carmodel, c.car_description as cardescription,
 c.car_photo as carphoto, c.car_year as caryear, c.car_color_str as carcolorstr, c.car_weight as carweight, c.car_volume as carvolume,
@@ -1124,22 +1117,19 @@ from staff.cars c
 left join staff.car_pass_item cpi on c.cars_id = cpi.cars_id
 left join staff.car_pass cp on cp.cp_id = cpi.cp_id 
 where cp.cp_id = :cp_id", new[] { CreateParameter("cp_id", pass.Id) }, srv);
-                c.Cars = cars.ToArray();
+                pass.Cars = cars.ToArray();
             }
             return passes;
         }
 
         public async Task<IEnumerable<CarPass>> GetCarPasses(BaseDbServer srv, int? status)
         {
-            var passes =
-                await GetCarPasses(srv, "cp.status", status == null ? "cp.status" : status.ToString());
-            return passes;
+            return await GetCarPasses(srv, "cp.status", status == null ? "cp.status" : status.ToString());
         }
 
         public async Task<IEnumerable<CarPass>> GetCarPassesByPersonPass(BaseDbServer srv, PassBrief pass)
         {
-            var passes = await GetCarPasses(srv, "ps.passid", (await GetPassId(srv, pass)).ToString());
-            return passes;
+            return await GetCarPasses(srv, "ps.passid", (await GetPassId(srv, pass)).ToString());
         }
 
         public async Task<string> IssueCarPass(BaseDbServer srv, int? passId)
@@ -1257,16 +1247,16 @@ where cp.cp_id = :cp_id", new[] { CreateParameter("cp_id", pass.Id) }, srv);
                     CreateParameter("vstatus", issuePass ? 1 : 0),
                     CreateParameter("err_out","", ParameterDirection.Output)
                 };
-            dynamic res2 = await ExecuteOperation("iks.insertmvpass", p, srv, CommandType.StoredProcedure);
-            if (!res2.IsOkResult())
-                return $@"ошибка создания пропуска на ТМЦ: {res2.Result}";
-            if (!string.IsNullOrEmpty(res2["err_out"]?.ToString()))
-                return res2["err_out"].ToString();
+            dynamic passResult = await ExecuteOperation("iks.insertmvpass", p, srv, CommandType.StoredProcedure);
+            if (!passResult.IsOkResult())
+                return $@"ошибка создания пропуска на ТМЦ: {passResult.Result}";
+            if (!string.IsNullOrEmpty(passResult["err_out"]?.ToString()))
+                return passResult["err_out"].ToString();
             if (passId == 0)
             {
                 var newpassid = 0;
-                if (passId == 0 && res2["vvp_id"] != null)
-                    int.TryParse(res2["vvp_id"].ToString(), out newpassid);
+                if (passResult["vvp_id"] != null)
+                    int.TryParse(passResult["vvp_id"].ToString(), out newpassid);
                 passId = newpassid;
             }
             p = new[]
@@ -1323,11 +1313,11 @@ enddate = :enddate where vp_id = :vp_id", p,
                                 CreateParameter("vvalfld10", matvalue.ValFld10),
                                 CreateParameter("vorder_num", mvOrderNum)
                             };
-                        var res1 = await ExecuteOperation("iks.insertmatvalue", p, srv,
+                        var matValueResult = await ExecuteOperation("iks.insertmatvalue", p, srv,
                             CommandType.StoredProcedure);
                         var matValueId = -1;
-                        if (res1.IsOkResult() && res1["vvpc_id"] != null)
-                            int.TryParse(res1["vvpc_id"].ToString(), out matValueId);
+                        if (matValueResult.IsOkResult() && matValueResult["vvpc_id"] != null)
+                            int.TryParse(matValueResult["vvpc_id"].ToString(), out matValueId);
                         if (matValueId == -1)
                             return "ошибка при добавлении ТМЦ в пропуск на ТМЦ";
                         p = new[]
@@ -1344,18 +1334,18 @@ enddate = :enddate where vp_id = :vp_id", p,
                                 CreateParameter("valfld20", matvalue.ValFld20),
                                 CreateParameter("vpc_id", matValueId)
                             };
-                        var res3 = await ExecuteOperation(@"update staff.mat_value set valfld11 = :valfld11, valfld12 = :valfld12,
+                        var fieldsResult = await ExecuteOperation(@"update staff.mat_value set valfld11 = :valfld11, valfld12 = :valfld12,
 valfld13 = :valfld13, valfld14 = :valfld14, valfld15 = :valfld15, valfld16 = :valfld16, valfld17 = :valfld17, valfld18 = :valfld18,
 valfld19 = :valfld19, valfld20 = :valfld20 where vpc_id = :vpc_id", p, srv, CommandType.Text);
-                        if (!res3.IsOkResult())
-                            return $@"ошибка при добавлении ТМЦ в пропуск на ТМЦ: {res3.Result}";
+                        if (!fieldsResult.IsOkResult())
+                            return $@"ошибка при добавлении ТМЦ в пропуск на ТМЦ: {fieldsResult.Result}";
                     }
                     mvOrderNum++;
                 }
 
             #endregion Создание ТМЦ
 
-            return res2.Result;
+            return passResult.Result;
         }
 
         private async Task<IEnumerable<MatValuePass>> GetMvPasses(BaseDbServer srv, string parameter, string value)
@@ -1380,7 +1370,6 @@ where <parameter> = <value>"
                     .Replace("<value>", value), null, srv)).ToList();
             foreach (var mvp in passes)
             {
-                var c = mvp;
                 var mvs = await GetObjects<MatValue>(
                     @"select d.attributeval as type, mv.valfld1, mv.valfld2, mv.valfld3,
 mv.valfld4, mv.valfld5, mv.valfld6, mv.valfld7, mv.valfld8, mv.valfld9, mv.valfld10, mv.valfld11, mv.valfld12, mv.valfld13,
@@ -1388,7 +1377,7 @@ mv.valfld14, mv.valfld15, mv.valfld16, mv.valfld17, mv.valfld18, mv.valfld19, mv
 from staff.mat_value mv left join staff.dictvals d on d.dictvalid = mv.dictvalid
 where vp_id = :vp_id",
                     new[] { CreateParameter("vp_id", mvp.Id) }, srv);
-                c.MatValues = mvs.ToArray();
+                mvp.MatValues = mvs.ToArray();
 
                 if (mvp.GoalOrgId() != 0)
                 {
@@ -1410,15 +1399,12 @@ where vp_id = :vp_id",
 
         public async Task<IEnumerable<MatValuePass>> GetMVPasses(BaseDbServer srv, int? status)
         {
-            var passes =
-                await GetMvPasses(srv, "mvp.status", status == null ? "mvp.status" : status.ToString());
-            return passes;
+            return await GetMvPasses(srv, "mvp.status", status == null ? "mvp.status" : status.ToString());
         }
 
         public async Task<IEnumerable<MatValuePass>> GetMVPassesByPersonPass(BaseDbServer srv, PassBrief pass)
         {
-            var passes = await GetMvPasses(srv, "ps.passid", (await GetPassId(srv, pass)).ToString());
-            return passes;
+            return await GetMvPasses(srv, "ps.passid", (await GetPassId(srv, pass)).ToString());
         }
 
 
@@ -1485,13 +1471,13 @@ and vp.vp_id = :passid",
         #endregion Разовые пропуска
 
         [IKSBastionObject("")]
-        public class SomeDbData : Dictionary<string, object>, IBastionObject
+        public class DbOperationResult : Dictionary<string, object>, IBastionObject
         {
-            public SomeDbData()
+            public DbOperationResult()
             {
             }
 
-            public SomeDbData(System.Xml.Linq.XElement xml)
+            public DbOperationResult(System.Xml.Linq.XElement xml)
             {
             }
 
