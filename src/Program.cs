@@ -100,7 +100,7 @@ namespace TelnoLio.IKS
                 {
                     if (useHttp)
                     {
-                        options.Listen(IPAddress.Any, Convert.ToInt32(httpPort), listenOptions =>
+                        options.Listen(IPAddress.Any, httpPort, listenOptions =>
                         {
                             listenOptions.UseConnectionLogging();
                         });
@@ -108,7 +108,7 @@ namespace TelnoLio.IKS
 
                     if (useHttps)
                     {
-                        options.Listen(IPAddress.Any, Convert.ToInt32(httpsPort), listenOptions =>
+                        options.Listen(IPAddress.Any, httpsPort, listenOptions =>
                         {
                             listenOptions.UseHttps(sertName, sertPassword);
                             listenOptions.UseConnectionLogging();

@@ -357,8 +357,7 @@ return Json("fail");
         foreach (var srv in servers)
         {
           if (srv.Code.ToUpper() != srvCode.ToUpper() || !srv.IsLicensed) continue;
-          var count = await _dataService.GetPassCount(srv, cardStatus, passType);
-          return count;
+          return await _dataService.GetPassCount(srv, cardStatus, passType);
         }
       }
       return -1;

@@ -47,8 +47,7 @@ namespace TelnoLio.IKS.Models
             this.Comments = xml.Attribute("COMMENTS")?.Value;
             this.CtrlArea = xml.Attribute("CTRLAREA")?.Value;
             this.Tableno = xml.Attribute("TABLENO")?.Value;
-            Models.PersonBrief personXml = new Models.PersonBrief(xml, "");
-            this.PersonData = personXml;
+            this.PersonData = new PersonBrief(xml, "");
             this.ControlArea = new ControlArea(xml);
         }
     }

@@ -31,28 +31,21 @@ namespace TelnoLio.IKS.Models
             if (xml == null) {
                 return;
             }
-            // TryParse writes 0 to its out value on failure, so the -1 initializers never survive
-            // and Sdn, DriverId and DeviceType become 0.
-            int sdn = -1;
-            int.TryParse(xml.Attribute("SDN")?.Value, out sdn);
+            // A missing or bad SDN, DRIVERID or DEVICETYPE gives 0.
+            int.TryParse(xml.Attribute("SDN")?.Value, out var sdn);
             this.Sdn = sdn;
-            int parentSdn = -1;
             // ParentSdn alone is set only on a successful parse, so it is the one nullable field
             // that can stay null.
-            if (int.TryParse(xml.Attribute("PARENTSDN")?.Value, out parentSdn)) {
+            if (int.TryParse(xml.Attribute("PARENTSDN")?.Value, out var parentSdn)) {
                 this.ParentSdn = parentSdn;
             }
-            int driverId = -1;
-            int.TryParse(xml.Attribute("DRIVERID")?.Value, out driverId);
+            int.TryParse(xml.Attribute("DRIVERID")?.Value, out var driverId);
             this.DriverId = driverId;
             this.Name = xml.Attribute("NAME")?.Value;
-            int devType = -1;
-            int.TryParse(xml.Attribute("DEVICETYPE")?.Value, out devType);
+            int.TryParse(xml.Attribute("DEVICETYPE")?.Value, out var devType);
             this.DeviceType = devType;
-            int? typeId = this.DeviceType;
-            // DeviceType is always set above, so the type name lookup always runs, including for
-            // 0.
-            this.DeviceTypeName = typeId != null ? DeviceTypeExtensions.GetDeviceTypeName(typeId.GetValueOrDefault()) : null;
+            // The type name is looked up for every device, including type 0.
+            this.DeviceTypeName = DeviceTypeExtensions.GetDeviceTypeName(devType);
         }
     }
 }

@@ -92,27 +92,27 @@ namespace TelnoLio.IKS.Utils
 
         public static IEnumerable<string> GetAPIBastionDataObjectDescription(string type)
         {
-            Type typet = null;
+            Type objectType = null;
             var types = Assembly.GetExecutingAssembly().GetTypes();
             foreach (var t in types)
             {
                 if (t.Name == type)
                 {
-                    typet = t;
+                    objectType = t;
                     break;
                 }
             }
 
             var result = new List<string>();
             result.Add("<div style=\"white-space: pre-wrap\">");
-            if (typet == null)
+            if (objectType == null)
             {
                 result.Add("</div>");
                 return result;
             }
-            result.Add("<b>" + typet.Name + "</b> (" + typet.GetCustomAttribute<IKSBastionObjectAttribute>()?.Description + ")");
+            result.Add("<b>" + objectType.Name + "</b> (" + objectType.GetCustomAttribute<IKSBastionObjectAttribute>()?.Description + ")");
             result.Add("{");
-            foreach (var p in typet.GetProperties())
+            foreach (var p in objectType.GetProperties())
             {
                 if (p.GetCustomAttributes<IKSBastionObjectFieldAttribute>().Any())
                 {

@@ -225,10 +225,9 @@ namespace TelnoLio.IKS.Utils
 			if (!string.IsNullOrEmpty(pass.PersonData.Foto) && !pass.PersonData.Foto.ValidateForCorrectPhoto()) // если передано некорректное или что мы не можем распознать - будет ошибка
 				return res + $"передана некорректная фотография";
 
-			int pin;
 			// A blank PIN is allowed. Otherwise it must fit in an int, so "-12" and "+5" pass,
 			// while more than 10 digits fails.
-			if (!string.IsNullOrWhiteSpace(pass.Pincode) && !int.TryParse(pass.Pincode, out pin))
+			if (!string.IsNullOrWhiteSpace(pass.Pincode) && !int.TryParse(pass.Pincode, out _))
 				return res + $"pin-код должен состоять из цифр";
 
 			return String.Empty;
@@ -423,10 +422,10 @@ namespace TelnoLio.IKS.Utils
 					if (String.IsNullOrEmpty(m.RegNo))
 						return res + $"отсутствует значение обязательного поля RegNo";
 
-					var hasRestrictedCyrillicSymbols = Tools.GetRestrictedCyrillicSymbols(m.RegNo);
+					var restrictedCyrillicSymbols = Tools.GetRestrictedCyrillicSymbols(m.RegNo);
 
-					if (!String.IsNullOrEmpty(hasRestrictedCyrillicSymbols))
-						return res + $"значение поля RegNo '" + m.RegNo + "' содержит недопустимые символы '" + hasRestrictedCyrillicSymbols + "'";
+					if (!String.IsNullOrEmpty(restrictedCyrillicSymbols))
+						return res + $"значение поля RegNo '" + m.RegNo + "' содержит недопустимые символы '" + restrictedCyrillicSymbols + "'";
 
 					if (m.CarColorStr != null && m.CarColorStr.Length > 40)
 						return res + $"значение поля CarColorStr не может быть длиннее 40 символов";

@@ -1,13 +1,4 @@
 using System;
-using System.ComponentModel;
-using System.ComponentModel.DataAnnotations;
-using System.Dynamic;
-using System.Net.NetworkInformation;
-using System.ServiceProcess;
-using System.Xml.Serialization;
-using Newtonsoft.Json;
-using NReco.Logging.File;
-using QRCoder;
 
 namespace TelnoLio.IKS.Utils
 {
